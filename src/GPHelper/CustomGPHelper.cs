@@ -132,7 +132,7 @@ namespace GPHelper {
         /// Repairs geometry in place on the first layer's feature class; delete_null "TRUE" removes
         /// features whose geometry is empty.
         /// </summary>
-        public static void RepairGeo(TALDAVEL.Framework.AE.GPHelper.GPParamClass gPParam) {
+        public static void RepairGeo(KGIS.Framework.AE.GPHelper.GPParamClass gPParam) {
             Geoprocessor gp = new Geoprocessor();
             try {
                 ESRI.ArcGIS.DataManagementTools.RepairGeometry pProjectTool = new ESRI.ArcGIS.DataManagementTools.RepairGeometry();
@@ -205,7 +205,7 @@ namespace GPHelper {
                     }
                 }
                 gp.RemoveToolbox(filePath);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             } catch (Exception ex) {
                 throw ex;
             }

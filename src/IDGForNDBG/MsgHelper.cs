@@ -37,13 +37,13 @@ namespace IDGForNDBG {
         public void Log(string pMsg) {
             string text = GetIndent() + MsgNum.ToString() + "正在执行：" + pMsg;
             string time = GetTime(ItemStartTime);
-            TALDAVEL.Framework.Utils.LogAPI.Debug(text + " - 耗时：" + time);
+            KGIS.Framework.Utils.LogAPI.Debug(text + " - 耗时：" + time);
         }
 
         public void Err(string pMsg) {
             string text = GetIndent() + MsgNum.ToString() + "Err：" + pMsg;
             string time = GetTime(ItemStartTime);
-            TALDAVEL.Framework.Utils.LogAPI.Debug(text + " - 耗时：" + time);
+            KGIS.Framework.Utils.LogAPI.Debug(text + " - 耗时：" + time);
         }
 
         /// <summary>

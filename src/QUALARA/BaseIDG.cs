@@ -583,12 +583,12 @@ namespace QUALARA
             if (!File.Exists(pLayerInfo.FcPath) && !Directory.Exists(pLayerInfo.FcPath)) return null;
             FileInfo fi = new FileInfo(pLayerInfo.FcPath);
             //打开工作空间，获取要素工作空间
-            KGIS.Framework.AE.Enum.WorkspaceTypeEnum type = KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGdb;
+            KGIS.Framework.AE.Enum.WorkspaceTypeEnum type = KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGDB;
             // The workspace type is chosen from the path suffix: ".gdb" means a file geodatabase
             // and ".mdb" means an Access geodatabase. Any other path is opened as Dbf.
             if (fi.FullName.EndsWith(".gdb"))
             {
-                type = KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGdb;
+                type = KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGDB;
             }
             else if (fi.FullName.EndsWith(".mdb"))
             {

@@ -10,13 +10,10 @@ using KGIS.Framework.AE.Enum;
 using Kingo.PluginServiceInterface;
 using Kingo.PluginServiceInterface.Model;
 using System.IO;
-using KGIS.Framework.AE.DB;
 using System.Data.SQLite;
 using KGIS.Framework.Utils;
 using System.Linq;
 using System.Data;
-using KGIS.Framework.Model;
-using KGIS.Framework.Utils.Extend;
 using ESRI.ArcGIS.ConversionTools;
 using ESRI.ArcGIS.Geometry;
 using KGIS.Framework.DBOperator;
@@ -164,7 +161,7 @@ namespace QUALARA
             if (fWs.FullName.EndsWith(".gdb"))
                 fWsType = WorkspaceTypeEnum.FileGDB;
             else if (fWs.FullName.EndsWith(".mdb"))
-                fWsType = WorkspaceTypeEnum.Access;
+                fWsType = WorkspaceTypeEnum.AccessGdb;
             else
                 fWsType = WorkspaceTypeEnum.Sqlite;
 

@@ -1,12 +1,12 @@
 using ESRI.ArcGIS.Carto;
-using TALDAVEL.Framework.AE;
-using TALDAVEL.Framework.AE.GPHelper;
-using TALDAVEL.Framework.Utils.ExtensionMethod;
+using KGIS.Framework.AE;
+using KGIS.Framework.AE.GPHelper;
+using KGIS.Framework.Utils.ExtensionMethod;
 using QUALARA.Helper;
-using Elrozo.PluginServiceInterface;
-using Elrozo.PluginServiceInterface.Model;
-using TALDAVEL.Framework.Utils;
-using DbOpertor = TALDAVEL.Framework.DBOperator;
+using Kingo.PluginServiceInterface;
+using Kingo.PluginServiceInterface.Model;
+using KGIS.Framework.Utils;
+using DbOpertor = KGIS.Framework.DBOperator;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,7 +15,7 @@ using System.Text;
 using System.Xml.Linq;
 using ESRI.ArcGIS.Geodatabase;
 using System.Data;
-using LogHelper = TALDAVEL.Framework.Utils;
+using LogHelper = KGIS.Framework.Utils;
 using ESRI.ArcGIS.Geometry;
 
 namespace QUALARA
@@ -144,7 +144,7 @@ namespace QUALARA
                 //更新变更图斑数据
                 IFeatureLayer tempBGTB = ProcessBGTB();
                 // 测试临时gdb
-                IWorkspaceAPI wsTempAPI = new WorkspaceAPI(TempDbPath, TALDAVEL.Framework.AE.Enum.WorkspaceTypeEnum.FILEGDB);
+                IWorkspaceAPI wsTempAPI = new WorkspaceAPI(TempDbPath, KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGDB);
 
                 // DLTBGXGC in the temporary geodatabase is the overlay of baseline and change
                 // parcels produced by ProcessBGTB. Every later step reads from it.
@@ -643,6 +643,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                 DataTable dtdltbgx = sqlHelper.ExecuteDatatable("tab", "select FID_DLTBGX,shape_area_1 as TBMJ,BSM_1,TBBH_1,BZ_1 from DLTBGXGC WHERE BGXW IS NOT NULL and ((XZQTZLX <> '2' and XZQTZLX<> '4') or XZQTZLX is NULL) ", true);
                 //临时gdb中得地类图斑增量图斑写入到地类图斑增量图层中。 
                 GXFcToFc(gxAPI.FeatureClass, GxTbLayer.FeatureClass, null, dtdltbgx);
+                CreateNMK(parm);
 
                 #endregion
 
@@ -726,6 +727,69 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
             }
         }
         /// <summary>
+        /// 扣除系数回写（保留4位小数）到BG_GDLXConfig.xml
+        /// </summary>
+        private void SetKCXS()
+        {
+            foreach (GDEntity model in GDEntitys)
+            {
+                GDLX = model.GDLX;
+                GDPDJB = model.GDPDJB;
+                obj = model.KCDLXS;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// 变更图斑处理：坡度赋值，基础图斑与变更图斑复制到临时库（JC_DLTB、DLTBGX），识别叠加生成DLTBGXGC
+        /// </summary>
+        /// <returns>临时库中的DLTBGX图层</returns>
+        private IFeatureLayer ProcessBGTB()
+        {
+            GDPDExcute();
+
+            IFeatureLayer jcLayer = null;
+            GPParamClass gpParam = new GPParamClass()
+            {
+                FirstFeatureLayer = JcTbLayer,
+                OutFeatureClassPath = TempDbPath,
+                FcName = "JC_DLTB",
+                IsGetOutPutFeature = true,
+                GPType = EnumGPType.DGPID,
+            };
+            GPHelper.Instance.ExeGPForProces(gpParam, ref jcLayer);
+
+            IFeatureLayer gxLayer = null;
+            gpParam = new GPParamClass()
+            {
+                FirstFeatureLayer = BgTbLayer,
+                OutFeatureClassPath = TempDbPath,
+                FcName = "DLTBGX",
+                IsGetOutPutFeature = true,
+                GPType = EnumGPType.DGPID,
+            };
+            GPHelper.Instance.ExeGPForProces(gpParam, ref gxLayer);
+
+            // 变更行为与图斑变更面积由后续过程赋值
+            IFeatureClassAPI gxAPI = new FeatureClassAPI(gxLayer.FeatureClass);
+            gxAPI.AddField("BGXW", esriFieldType.esriFieldTypeString, "变更行为");
+            gxAPI.AddField("TBBGMJ", esriFieldType.esriFieldTypeDouble, "图斑变更面积");
+
+            IFeatureLayer gxgcLayer = null;
+            gpParam = new GPParamClass()
+            {
+                FirstFeatureLayer = jcLayer,
+                SecondFeatureLayer = gxLayer,
+                OutFeatureClassPath = TempDbPath + "\\DLTBGXGC",
+                IsGetOutPutFeature = true,
+                GPType = EnumGPType.Identity,
+            };
+            GPHelper.Instance.ExeGPForProces(gpParam, ref gxgcLayer);
+
+            return gxLayer;
+        }
+
+        /// <summary>
         /// 多线程计算面积
         /// </summary>
         /// <param name="pParm"></param>
@@ -786,7 +850,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                 string bgdb = parm.PrjInfo.BGDatabase;
                 string zldb = parm.PrjInfo.ZLDatabase;
                 //变更数据库
-                BgWsAPI = new WorkspaceAPI(bgdb, TALDAVEL.Framework.AE.Enum.WorkspaceTypeEnum.FILEGDB);
+                BgWsAPI = new WorkspaceAPI(bgdb, KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGDB);
                 // If a required workspace fails to open, the method returns early and leaves the
                 // layers unset.
                 if (BgWsAPI.CurrentWorkspace == null)
@@ -794,21 +858,21 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                     Console.WriteLine("打开变更数据库失败！");
                     return;
                 }
-                ZlWsAPI = new WorkspaceAPI(zldb, TALDAVEL.Framework.AE.Enum.WorkspaceTypeEnum.FILEGDB);
+                ZlWsAPI = new WorkspaceAPI(zldb, KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGDB);
                 if (ZlWsAPI.CurrentWorkspace == null)
                 {
                     Console.WriteLine("打开增量数据库失败！");
                     return;
                 }
 
-                NmWsAPI = new WorkspaceAPI(parm.PrjInfo.NMDatabase, TALDAVEL.Framework.AE.Enum.WorkspaceTypeEnum.FILEGDB);
+                NmWsAPI = new WorkspaceAPI(parm.PrjInfo.NMDatabase, KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGDB);
                 if (NmWsAPI.CurrentWorkspace == null)
                 {
                     Console.WriteLine("打开年末数据库失败！");
                 }
 
 
-                IWorkspaceAPI jcWs = new WorkspaceAPI(parm.PrjInfo.JCKPath, TALDAVEL.Framework.AE.Enum.WorkspaceTypeEnum.FILEGDB);
+                IWorkspaceAPI jcWs = new WorkspaceAPI(parm.PrjInfo.JCKPath, KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGDB);
                 _jcTbLayer = new FeatureLayerClass
                 {
                     FeatureClass = jcWs.OpenFeatureClass("DLTB").FeatureClass,
@@ -908,7 +972,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
 
                 GPHelper.Instance.ExeGPForProces(gpParam, ref outLayer);
 
-                IWorkspaceAPI tempDbAPI = new WorkspaceAPI(TempDbPath, TALDAVEL.Framework.AE.Enum.WorkspaceTypeEnum.FILEGDB);
+                IWorkspaceAPI tempDbAPI = new WorkspaceAPI(TempDbPath, KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGDB);
                 IFeatureClassAPI tempFcFpAPI = tempDbAPI.OpenFeatureClass("GXGC_Multipart");
 
                 tempBGGCLayer = new FeatureLayerClass()
@@ -940,25 +1004,25 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                 // returns -1 rather than throwing.
                 string sp = polygon.SpatialReference.Name.ToString().ToUpper();
 
-                TALDAVEL.Framework.AE.GaussCalculate.ICoordinate course =
-                    TALDAVEL.Framework.AE.GaussCalculate.CoordinateFactory.CreateCoordinate();
+                KGIS.Framework.AE.GaussCalculate.ICoordinate course =
+                    KGIS.Framework.AE.GaussCalculate.CoordinateFactory.CreateCoordinate();
 
 
                 if (sp.Contains("XIAN_1980") || sp.Contains("XIAN1980"))
                 {
-                    course = TALDAVEL.Framework.AE.GaussCalculate.CoordinateFactory.CreateCoordinate(TALDAVEL.Framework.AE.GaussCalculate.Spheroid.Xian1980);
+                    course = KGIS.Framework.AE.GaussCalculate.CoordinateFactory.CreateCoordinate(KGIS.Framework.AE.GaussCalculate.Spheroid.Xian1980);
                 }
                 else if (sp.Contains("BEIJING_1954") || sp.Contains("BEIJING1954"))
                 {
-                    course = TALDAVEL.Framework.AE.GaussCalculate.CoordinateFactory.CreateCoordinate(TALDAVEL.Framework.AE.GaussCalculate.Spheroid.Beijing1954);
+                    course = KGIS.Framework.AE.GaussCalculate.CoordinateFactory.CreateCoordinate(KGIS.Framework.AE.GaussCalculate.Spheroid.Beijing1954);
                 }
                 else if (sp.Contains("WGS_1984") || sp.Contains("WGS1984"))
                 {
-                    course = TALDAVEL.Framework.AE.GaussCalculate.CoordinateFactory.CreateCoordinate(TALDAVEL.Framework.AE.GaussCalculate.Spheroid.WGS1984);
+                    course = KGIS.Framework.AE.GaussCalculate.CoordinateFactory.CreateCoordinate(KGIS.Framework.AE.GaussCalculate.Spheroid.WGS1984);
                 }
                 else if (sp.Contains("CGCS_2000") || sp.Contains("CGCS2000"))
                 {
-                    course = TALDAVEL.Framework.AE.GaussCalculate.CoordinateFactory.CreateCoordinate(TALDAVEL.Framework.AE.GaussCalculate.Spheroid.CGCS2000);
+                    course = KGIS.Framework.AE.GaussCalculate.CoordinateFactory.CreateCoordinate(KGIS.Framework.AE.GaussCalculate.Spheroid.CGCS2000);
                 }
                 else
                 {
@@ -1198,7 +1262,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                     tdlCursor2.UpdateFeature(feature2);
                     // The cursor is non-recycling, so each feature is released to avoid holding
                     // COM references across thousands of rows.
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(feature2);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(feature2)) System.Runtime.InteropServices.Marshal.ReleaseComObject(feature2);
                 }
             }
             catch (Exception ex)
@@ -1208,11 +1272,11 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
             }
             finally
             {
-                if (feature2 != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(feature2);
-                if (tdlCursor2 != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(tdlCursor2);
-                if (workspaceFact != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(workspaceFact);
-                if (wsName != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(wsName);
-                if (tempSLayer != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(tempSLayer);
+                if (feature2 != null && System.Runtime.InteropServices.Marshal.IsComObject(feature2)) System.Runtime.InteropServices.Marshal.ReleaseComObject(feature2);
+                if (tdlCursor2 != null && System.Runtime.InteropServices.Marshal.IsComObject(tdlCursor2)) System.Runtime.InteropServices.Marshal.ReleaseComObject(tdlCursor2);
+                if (workspaceFact != null && System.Runtime.InteropServices.Marshal.IsComObject(workspaceFact)) System.Runtime.InteropServices.Marshal.ReleaseComObject(workspaceFact);
+                if (wsName != null && System.Runtime.InteropServices.Marshal.IsComObject(wsName)) System.Runtime.InteropServices.Marshal.ReleaseComObject(wsName);
+                if (tempSLayer != null && System.Runtime.InteropServices.Marshal.IsComObject(tempSLayer)) System.Runtime.InteropServices.Marshal.ReleaseComObject(tempSLayer);
                
             }
         }
@@ -1547,6 +1611,100 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
         }
 
         /// <summary>
+        /// 将更新过程图斑写入到增量库更新过程层中：变更前字段取基础图斑属性，变更后字段取变更图斑属性（_1）.
+        /// </summary>
+        public bool GXGCFcToFc(
+            IFeatureClass FeatureClass,
+            IFeatureClass pFc,
+            IQueryFilter pFilter,
+            bool pIsClear,
+            DataTable dtDLTBGX,
+            Dictionary<int, double> adjtList,
+            DataTable change)
+        {
+            IFeatureCursor pFcursor = null;
+            IFeatureCursor pInsertCursor = null;
+            try
+            {
+                if (FeatureClass == null || pFc == null) return false;
+                if (pIsClear) (pFc as ITable).DeleteSearchedRows(null);
+
+                Dictionary<int, int> pDicFieldIndex = new Dictionary<int, int>();
+                int pPosition = -1;
+                for (int i = 0; i < pFc.Fields.FieldCount; i++)
+                {
+                    IField pField = pFc.Fields.get_Field(i);
+                    if (pField.Name == pFc.ShapeFieldName ||
+                        pField.Name.Contains(pFc.ShapeFieldName) ||
+                        pField.Name == pFc.OIDFieldName ||
+                        !pField.Editable)
+                    {
+                        continue;
+                    }
+                    // BGQTB+name/BGQ+name取name，BGHTB+name/BGH+name取name_1，其余取同名字段
+                    string name = pField.Name.ToUpper();
+                    string sourceName = pField.Name;
+                    if (name.StartsWith("BGQ") || name.StartsWith("BGH"))
+                    {
+                        string suffix = name.StartsWith("BGH") ? "_1" : "";
+                        sourceName = name.Substring(3) + suffix;
+                        if (name.Substring(3).StartsWith("TB") && FeatureClass.Fields.FindField(name.Substring(5) + suffix) != -1)
+                            sourceName = name.Substring(5) + suffix;
+                    }
+                    pPosition = FeatureClass.Fields.FindField(sourceName);
+                    if (pPosition == -1) continue;
+                    pDicFieldIndex.Add(i, pPosition);
+                }
+
+                // 只写入与变更图斑叠加的过程图斑
+                HashSet<int> changeOids = new HashSet<int>();
+                foreach (DataRow dr in change.Rows)
+                {
+                    changeOids.Add(ExtendMethd.ToInt(dr["FID_DLTBGXGC"]));
+                }
+
+                int bghtbbsmIndex = pFc.FindField("BGHTBBSM");
+                int bghtbbhIndex = pFc.FindField("BGHTBBH");
+                int tbbgmjIndex = pFc.FindField("TBBGMJ");
+                int bgxwIndex = pFc.FindField("BGXW");
+
+                pFcursor = FeatureClass.Search(pFilter, true);
+                IFeature pFeature = null;
+                pInsertCursor = pFc.Insert(true);
+                IFeatureBuffer pFeatureBuffer = pFc.CreateFeatureBuffer();
+                while ((pFeature = pFcursor.NextFeature()) != null)
+                {
+                    int oid = pFeature.OID;
+                    if (!changeOids.Contains(oid))
+                        continue;
+                    DataRow[] rows = dtDLTBGX.Select(string.Format("OBJECTID={0}", oid));
+                    if (rows == null || rows.Length == 0)
+                        continue;
+
+                    pFeatureBuffer.Shape = pFeature.ShapeCopy;
+                    foreach (int sourceFieldIndex in pDicFieldIndex.Keys)
+                    {
+                        pFeatureBuffer.set_Value(sourceFieldIndex, pFeature.get_Value(pDicFieldIndex[sourceFieldIndex]));
+                    }
+
+                    // 变更后标识码、图斑编号取编号结果，图斑变更面积取平差结果
+                    if (bghtbbsmIndex != -1) pFeatureBuffer.set_Value(bghtbbsmIndex, rows[0]["BSM_1"]);
+                    if (bghtbbhIndex != -1) pFeatureBuffer.set_Value(bghtbbhIndex, rows[0]["TBBH_1"]);
+                    if (tbbgmjIndex != -1) pFeatureBuffer.set_Value(tbbgmjIndex, adjtList.ContainsKey(oid) ? adjtList[oid] : rows[0]["TBBGMJ"]);
+                    if (bgxwIndex != -1) pFeatureBuffer.set_Value(bgxwIndex, rows[0]["BGXW"]);
+
+                    pInsertCursor.InsertFeature(pFeatureBuffer);
+                }
+                pInsertCursor.Flush();
+                return true;
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+
+        /// <summary>
         /// 将增量数据图层要素数据更新到增量图层中.
         /// </summary>
         public bool FcToFc(IFeatureClass FeatureClass, IFeatureClass pFc, IQueryFilter pFilter)
@@ -1671,7 +1829,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                 }
                 finally
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(pConvert);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(pConvert)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pConvert);
                 }
 
                 #endregion

@@ -101,14 +101,14 @@ namespace QUALARA {
             return backValue;
         }
 
-        public void ExeGPForProces(TALDAVEL.Framework.AE.GPHelper.GPParamClass gPParam, ref IFeatureLayer result) {
+        public void ExeGPForProces(KGIS.Framework.AE.GPHelper.GPParamClass gPParam, ref IFeatureLayer result) {
             string backValue = string.Empty;
             try {
-                string xmlParam = TALDAVEL.Framework.Utils.SerializeAPI.SerializeToXML(gPParam);
+                string xmlParam = KGIS.Framework.Utils.SerializeAPI.SerializeToXML(gPParam);
                 backValue = ExeGPForProces(xmlParam);
                 lock (this) {
                     // This tool type yields no layer to reopen, so result is left untouched.
-                    if (gPParam.GPType == TALDAVEL.Framework.AE.GPHelper.EnumGPType.创建泰森多边形) return;
+                    if (gPParam.GPType == KGIS.Framework.AE.GPHelper.EnumGPType.创建泰森多边形) return;
                     // The helper signals failure by printing "error"; any other last line is taken
                     // as the output path.
                     if (backValue.ToLower() != "error") {
@@ -124,14 +124,14 @@ namespace QUALARA {
                             workspace = fileInfo.FullName;
                             path = gPParam.FcName;
                         } else if (path.ToLower().EndsWith(".shp")) {
-                            var arkWorkspaceAPI = new TALDAVEL.Framework.AE.WorkspaceAPI(workspace, TALDAVEL.Framework.AE.Enum.WorkspaceTypeEnum.SHP);
-                            TALDAVEL.Framework.AE.IFeatureClassAPI featureClassAPI = arkWorkspaceAPI.OpenFeatureClass(path.Replace(".shp", ""));
+                            var arkWorkspaceAPI = new KGIS.Framework.AE.WorkspaceAPI(workspace, KGIS.Framework.AE.Enum.WorkspaceTypeEnum.SHP);
+                            KGIS.Framework.AE.IFeatureClassAPI featureClassAPI = arkWorkspaceAPI.OpenFeatureClass(path.Replace(".shp", ""));
                             result.FeatureClass = featureClassAPI.FeatureClass;
                         }
                         // Runs on every branch, so the shapefile layer opened above is reopened
                         // through this workspace and overwritten.
-                        var _workspaceAPI = new TALDAVEL.Framework.AE.WorkspaceAPI(workspace, TALDAVEL.Framework.AE.Enum.WorkspaceTypeEnum.SDEGeodatabase, true);
-                        TALDAVEL.Framework.AE.IFeatureClassAPI _featureClassAPI = _workspaceAPI.OpenFeatureClass(path);
+                        var _workspaceAPI = new KGIS.Framework.AE.WorkspaceAPI(workspace, KGIS.Framework.AE.Enum.WorkspaceTypeEnum.SDEGeodatabase, true);
+                        KGIS.Framework.AE.IFeatureClassAPI _featureClassAPI = _workspaceAPI.OpenFeatureClass(path);
                         result.FeatureClass = _featureClassAPI.FeatureClass;
 
                     }
@@ -149,7 +149,7 @@ namespace QUALARA {
             try {
                 // The variant array is persisted to a string and sent as the Base64 argument; the
                 // helper's reply is not returned.
-                var _param = TALDAVEL.Framework.AE.GeoDBAPI.SerialzedPersist(pParam);
+                var _param = KGIS.Framework.AE.GeoDBAPI.SerialzedPersist(pParam);
                 outputMsg = ExeGPForProces(_param);
             } catch (Exception ex) {
                 Console.WriteLine(outputMsg);

@@ -42,6 +42,142 @@ namespace QUALARA
         }
 
         /// <summary>
+        /// 增量汇总：更新过程图斑按城镇村等用地分割并分摊面积，生成变更一览表BGYLB及汇总表
+        /// </summary>
+        /// <param name="pParm"></param>
+        private void ZLHZ(IDGParameter pParm)
+        {
+            IDGForNDBG.MsgHelper msgHelper = new IDGForNDBG.MsgHelper();
+            try
+            {
+                msgHelper.Start("增量汇总");
+                OpenDB(pParm);
+
+                msgHelper.Msg("创建临时数据库");
+                string tempPath = CreateTempDB(pParm.PrjInfo.ProjDir + "\\ZLHZ");
+                TempGDBPath = System.IO.Path.Combine(tempPath, "TempGDB.gdb");
+                TempDBPath = System.IO.Path.Combine(tempPath, "Temp.sqlite");
+
+                msgHelper.Msg("提取城镇村等用地");
+                ESRI.ArcGIS.Carto.IFeatureLayer czcLayer = null;
+                KGIS.Framework.AE.GPHelper.GPParamClass gpParam = new KGIS.Framework.AE.GPHelper.GPParamClass()
+                {
+                    FirstFeatureLayer = JcCzcLayer,
+                    OutFeatureClassPath = TempGDBPath,
+                    FcName = "DLTBGX201",
+                    IsGetOutPutFeature = true,
+                    GPType = KGIS.Framework.AE.GPHelper.EnumGPType.DGPID
+                };
+                GPHelper.Instance.ExeGPForProces(gpParam, ref czcLayer);
+                _CZCFc = czcLayer.FeatureClass;
+
+                msgHelper.Msg("更新过程图斑与城镇村等用地联合");
+                ESRI.ArcGIS.Carto.IFeatureLayer unionLayer = null;
+                gpParam = new KGIS.Framework.AE.GPHelper.GPParamClass()
+                {
+                    FirstFeatureLayer = GxgcTBLayer,
+                    SecondFeatureLayer = czcLayer,
+                    OutFeatureClassPath = TempGDBPath + "\\GXGC_CZC",
+                    IsGetOutPutFeature = true,
+                    GPType = KGIS.Framework.AE.GPHelper.EnumGPType.Union
+                };
+                GPHelper.Instance.ExeGPForProces(gpParam, ref unionLayer);
+
+                // 分割图斑表，由PressComplate按InsertSQL写入
+                IRDBHelper tempDbHelper = RDBFactory.CreateDbHelper("Data Source=" + TempDBPath, DatabaseType.SQLite);
+                tempDbHelper.ExecuteSQL("DROP TABLE PCTB");
+                tempDbHelper.ExecuteNonQueryWithException("CREATE TABLE PCTB (BGHTBBSM TEXT, BGQTBBSM TEXT, BGQCZCSXM TEXT, MJ REAL, IsIntersect TEXT, ZMJ REAL)", CommandType.Text);
+                string insertSQL = "INSERT INTO PCTB (BGHTBBSM, BGQTBBSM, BGQCZCSXM, MJ, IsIntersect, ZMJ) VALUES ({0})";
+
+                msgHelper.Msg("计算椭球面积并分摊图斑变更面积");
+                List<int> oidList = new List<int>();
+                ESRI.ArcGIS.Geodatabase.IFeatureCursor gxgcCursor = GxgcTBLayer.FeatureClass.Search(null, true);
+                ESRI.ArcGIS.Geodatabase.IFeature gxgcFeature = null;
+                while ((gxgcFeature = gxgcCursor.NextFeature()) != null)
+                {
+                    oidList.Add(gxgcFeature.OID);
+                }
+                string strGxgcLayer = GeoDBAPI.SerialzedPersist(GxgcTBLayer);
+                string strUnionLayer = GeoDBAPI.SerialzedPersist(unionLayer);
+                int batchCount = 1000;
+                for (int i = 0; i < oidList.Count; i += batchCount)
+                {
+                    CalcAreaParm calcParm = new CalcAreaParm()
+                    {
+                        StrGxgcLayer = strGxgcLayer,
+                        StrUnionLayer = strUnionLayer,
+                        StartIndex = i,
+                        OidList = oidList.Skip(i).Take(batchCount).ToList(),
+                        InsertSQL = insertSQL,
+                        ListSQL = new List<string>(),
+                        PcList = new List<PCModel>()
+                    };
+                    CalculateArea(calcParm);
+                    PressGXGC(calcParm);
+                    PressComplate(calcParm);
+                }
+
+                msgHelper.Msg("生成变更一览表");
+                DataTable pcTable = tempDbHelper.ExecuteDatatable("PCTB", "SELECT BGQTBBSM, BGHTBBSM, BGQCZCSXM, MJ FROM PCTB", true);
+                tempDbHelper.DisConnect();
+                Dictionary<string, List<DataRow>> pcDic = new Dictionary<string, List<DataRow>>();
+                foreach (DataRow dr in pcTable.Rows)
+                {
+                    string key = dr["BGQTBBSM"].ToTrim() + "|" + dr["BGHTBBSM"].ToTrim();
+                    if (!pcDic.ContainsKey(key)) pcDic.Add(key, new List<DataRow>());
+                    pcDic[key].Add(dr);
+                }
+                string[] fields = { "BGQTBBSM", "BGHTBBSM", "BGQDLBM", "BGQQSXZ", "BGQZLDWDM", "BGQGDLX", "BGQGDPDJB", "BGQTBXHDM", "BGQZZSXDM", "BGQCZCSXM", "BGQMSSM", "BGHDLBM", "BGHQSXZ", "BGHZLDWDM", "BGHGDLX", "BGHGDPDJB", "BGHTBXHDM", "BGHZZSXDM", "BGHCZCSXM", "BGHMSSM", "XZQTZLX" };
+                int[] fieldIndex = fields.Select(f => GxgcTBLayer.FeatureClass.FindField(f)).ToArray();
+                int tbbgmjIndex = GxgcTBLayer.FeatureClass.FindField("TBBGMJ");
+                using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + pParm.PrjInfo.ProjDir + "\\BGTJ.sqlite"))
+                {
+                    conn.Open();
+                    new SQLiteCommand("DROP TABLE IF EXISTS BGYLB", conn).ExecuteNonQuery();
+                    new SQLiteCommand("CREATE TABLE BGYLB (" + string.Join(", ", fields.Select(f => f + " TEXT")) + ", BGMJ REAL)", conn).ExecuteNonQuery();
+                    using (SQLiteTransaction tran = conn.BeginTransaction())
+                    using (SQLiteCommand command = new SQLiteCommand("INSERT INTO BGYLB (" + string.Join(", ", fields) + ", BGMJ) VALUES (" + string.Join(", ", fields.Select(f => "@" + f)) + ", @BGMJ)", conn, tran))
+                    {
+                        gxgcCursor = GxgcTBLayer.FeatureClass.Search(null, true);
+                        while ((gxgcFeature = gxgcCursor.NextFeature()) != null)
+                        {
+                            command.Parameters.Clear();
+                            for (int i = 0; i < fields.Length; i++)
+                            {
+                                command.Parameters.AddWithValue("@" + fields[i], fieldIndex[i] == -1 ? DBNull.Value : gxgcFeature.get_Value(fieldIndex[i]));
+                            }
+                            command.Parameters.AddWithValue("@BGMJ", gxgcFeature.get_Value(tbbgmjIndex));
+                            // 有分割图斑的按分割图斑逐条写入（城镇村属性码、面积取分割图斑），否则整图斑写入
+                            string key = gxgcFeature.get_Value(fieldIndex[0]).ToTrim() + "|" + gxgcFeature.get_Value(fieldIndex[1]).ToTrim();
+                            if (!pcDic.ContainsKey(key))
+                            {
+                                command.ExecuteNonQuery();
+                                continue;
+                            }
+                            foreach (DataRow pc in pcDic[key])
+                            {
+                                command.Parameters["@BGQCZCSXM"].Value = pc["BGQCZCSXM"];
+                                command.Parameters["@BGMJ"].Value = pc["MJ"];
+                                command.ExecuteNonQuery();
+                            }
+                        }
+                        tran.Commit();
+                    }
+                }
+
+                msgHelper.Msg("生成汇总表");
+                BaseTableHelper.GetTheBaseSumTable(pParm);
+                msgHelper.End();
+            }
+            catch (Exception ex)
+            {
+                KGIS.Framework.Utils.LogAPI.Debug(ex);
+                Console.WriteLine("Err:增量汇总失败！" + ex.Message);
+                msgHelper.Throw();
+            }
+        }
+
+        /// <summary>
         /// 打开数据库操作对象
         /// </summary>
         public void OpenDB(IDGParameter parm)
@@ -53,7 +189,7 @@ namespace QUALARA
                 string nmDBPath = parm.PrjInfo.NMDatabase;
 
                 //打开变更数据库
-                this.BgWsAPI = new WorkspaceAPI(bgDBPath, WorkspaceTypeEnum.GDBFile);
+                this.BgWsAPI = new WorkspaceAPI(bgDBPath, WorkspaceTypeEnum.FileGDB);
                 if (this.BgWsAPI.CurrentWorkspace == null)
                 {
                     Console.WriteLine("打开变更数据库失败！");
@@ -61,14 +197,14 @@ namespace QUALARA
                 }
 
                 //打开增量数据库
-                this.ZlWsAPI = new WorkspaceAPI(zlDBPath, WorkspaceTypeEnum.GDBFile);
+                this.ZlWsAPI = new WorkspaceAPI(zlDBPath, WorkspaceTypeEnum.FileGDB);
                 if (this.ZlWsAPI.CurrentWorkspace == null)
                 {
                     Console.WriteLine("打开增量数据库失败！");
                     return;
                 }
 
-                IWorkspaceAPI jckWsapi = new WorkspaceAPI(parm.PrjInfo.JCKPath, WorkspaceTypeEnum.GDBFile);
+                IWorkspaceAPI jckWsapi = new WorkspaceAPI(parm.PrjInfo.JCKPath, WorkspaceTypeEnum.FileGDB);
 
                 this._jcCzcLayer = new ESRI.ArcGIS.Carto.FeatureLayerClass()
                 {
@@ -264,7 +400,7 @@ namespace QUALARA
 
                     // ShapeCopy returns a new COM geometry per feature; releasing it keeps the
                     // loop from piling up COM objects.
-                    Marshal.ReleaseComObject(geoUnionFeature);
+                    if (Marshal.IsComObject(geoUnionFeature)) Marshal.ReleaseComObject(geoUnionFeature);
                 }
             }
             catch (Exception ex)
@@ -288,19 +424,19 @@ namespace QUALARA
                 ICoordinate coordinate = CoordinateFactory.CreateCoordinate();
                 if (name.Contains("XIAN_1980") || name.Contains("XIAN1980"))
                 {
-                    coordinate = CoordinateFactory.CreateCoordinate(Spheroid.XIAN);
+                    coordinate = CoordinateFactory.CreateCoordinate(Spheroid.Xian1980);
                 }
                 else if (name.Contains("BEIJING_1954") || name.Contains("BEIJING1954"))
                 {
-                    coordinate = CoordinateFactory.CreateCoordinate(Spheroid.BEIJING);
+                    coordinate = CoordinateFactory.CreateCoordinate(Spheroid.Beijing1954);
                 }
                 else if (name.Contains("WGS_1984") || name.Contains("WGS1984"))
                 {
-                    coordinate = CoordinateFactory.CreateCoordinate(Spheroid.WGS);
+                    coordinate = CoordinateFactory.CreateCoordinate(Spheroid.WGS1984);
                 }
                 else if (name.Contains("CGCS_2000") || name.Contains("CGCS2000"))
                 {
-                    coordinate = CoordinateFactory.CreateCoordinate(Spheroid.CGCS);
+                    coordinate = CoordinateFactory.CreateCoordinate(Spheroid.CGCS2000);
                 }
                 else
                 {
@@ -479,7 +615,7 @@ namespace QUALARA
                 {
                     // When the input workspace can report names, a missing table returns false
                     // before opening is tried.
-                    if (!w.NameExists[ESRI.ArcGIS.Geodatabase.esriDatasetType.esriDTTable, tableName])
+                    if (!w.get_NameExists(ESRI.ArcGIS.Geodatabase.esriDatasetType.esriDTTable, tableName))
                     {
                         return false;
                     }
@@ -531,7 +667,7 @@ namespace QUALARA
                 }
                 finally
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(fdConverter);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(fdConverter)) System.Runtime.InteropServices.Marshal.ReleaseComObject(fdConverter);
                 }
                 return true;
             }
@@ -703,19 +839,19 @@ namespace QUALARA
                     ICoordinate coordinate = CoordinateFactory.CreateCoordinate();
                     if (name.Contains("XIAN_1980") || name.Contains("XIAN1980"))
                     {
-                        coordinate = CoordinateFactory.CreateCoordinate(Spheroid.XIAN);
+                        coordinate = CoordinateFactory.CreateCoordinate(Spheroid.Xian1980);
                     }
                     else if (name.Contains("BEIJING_1954") || name.Contains("BEIJING1954"))
                     {
-                        coordinate = CoordinateFactory.CreateCoordinate(Spheroid.BEIJING);
+                        coordinate = CoordinateFactory.CreateCoordinate(Spheroid.Beijing1954);
                     }
                     else if (name.Contains("WGS_1984") || name.Contains("WGS1984"))
                     {
-                        coordinate = CoordinateFactory.CreateCoordinate(Spheroid.WGS);
+                        coordinate = CoordinateFactory.CreateCoordinate(Spheroid.WGS1984);
                     }
                     else if (name.Contains("CGCS_2000") || name.Contains("CGCS2000"))
                     {
-                        coordinate = CoordinateFactory.CreateCoordinate(Spheroid.CGCS);
+                        coordinate = CoordinateFactory.CreateCoordinate(Spheroid.CGCS2000);
                     }
                     else
                     {

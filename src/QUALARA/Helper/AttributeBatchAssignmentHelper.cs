@@ -2,10 +2,8 @@ using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.Geodatabase;
 using KGIS.Framework.AE;
 using KGIS.Framework.DBOperator;
-using KGIS.Framework.Platform;
 using KGIS.Framework.Utils;
 using KGIS.Framework.Utils.ExtensionMethod;
-using KGIS.Framework.Utils.Utility;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -68,12 +66,12 @@ namespace QUALARA.Helper
                 CopyDirectory(solutionPath, tempGDB, true);
 
                 string unionOut = Path.Combine(tempGDB, resultName);
-                GPHelper.GPParamClass param = new GPHelper.GPParamClass()
+                KGIS.Framework.AE.GPHelper.GPParamClass param = new KGIS.Framework.AE.GPHelper.GPParamClass()
                 {
                     FirstFeatureLayer = bgtbFeatureLayer,
                     SecondFeatureLayer = jldltbFeatureLayer,
                     OutFeatureClassPath = unionOut,
-                    GPType = GPHelper.EnumGPType.Union
+                    GPType = KGIS.Framework.AE.GPHelper.EnumGPType.Union
                 };
                 GPHelper gPHelper = new GPHelper();
                 IFeatureLayer unionOutFeatureLayer = null;
@@ -375,8 +373,8 @@ namespace QUALARA.Helper
             {
                 // The finally block releases COM objects and closes the database helper, whether
                 // or not the loop finished.
-                if (featureCursor != null) Marshal.ReleaseComObject(featureCursor);
-                if (feature != null) Marshal.ReleaseComObject(feature);
+                if (featureCursor != null && Marshal.IsComObject(featureCursor)) Marshal.ReleaseComObject(featureCursor);
+                if (feature != null && Marshal.IsComObject(feature)) Marshal.ReleaseComObject(feature);
                 if (dbhelper != null)
                 {
                     dbhelper.DisConnect();
@@ -548,11 +546,11 @@ namespace QUALARA.Helper
 
                 if (cur != null)
                 {
-                    Marshal.ReleaseComObject(cur);
+                    if (Marshal.IsComObject(cur)) Marshal.ReleaseComObject(cur);
                 }
                 if (m_pRow != null)
                 {
-                    Marshal.ReleaseComObject(m_pRow);
+                    if (Marshal.IsComObject(m_pRow)) Marshal.ReleaseComObject(m_pRow);
                 }
             }
         }
@@ -675,12 +673,12 @@ namespace QUALARA.Helper
                 string unionOut = Path.Combine(tempGDB, resultName);
                 // The update-process layer is the first union input, so FID_DLTBGXGC holds its
                 // OIDs. tbbsm comes from the change layer.
-                GPHelper.GPParamClass param = new GPHelper.GPParamClass()
+                KGIS.Framework.AE.GPHelper.GPParamClass param = new KGIS.Framework.AE.GPHelper.GPParamClass()
                 {
                     FirstFeatureLayer = gxgcfeaturelayer,
                     SecondFeatureLayer = bgfeatureLayer,
                     OutFeatureClassPath = unionOut,
-                    GPType = GPHelper.EnumGPType.Union_FindID
+                    GPType = KGIS.Framework.AE.GPHelper.EnumGPType.Union_FindID
                 };
                 GPHelper gPHelper = new GPHelper();
                 
@@ -723,8 +721,8 @@ namespace QUALARA.Helper
             }
             finally
             {
-                if (featureCursor != null) Marshal.ReleaseComObject(featureCursor);
-                if (feature != null) Marshal.ReleaseComObject(feature);
+                if (featureCursor != null && Marshal.IsComObject(featureCursor)) Marshal.ReleaseComObject(featureCursor);
+                if (feature != null && Marshal.IsComObject(feature)) Marshal.ReleaseComObject(feature);
                 if (dbhelper != null)
                 {
                     dbhelper.DisConnect();
