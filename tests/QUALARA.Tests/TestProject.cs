@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
@@ -99,6 +100,25 @@ namespace QUALARA.Tests
                 connection.Open();
                 return new SQLiteCommand(sql, connection).ExecuteScalar();
             }
+        }
+
+        internal static List<object[]> Rows(string dbFile, string sql)
+        {
+            List<object[]> rows = new List<object[]>();
+            using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + dbFile))
+            {
+                connection.Open();
+                using (SQLiteDataReader reader = new SQLiteCommand(sql, connection).ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        object[] row = new object[reader.FieldCount];
+                        reader.GetValues(row);
+                        rows.Add(row);
+                    }
+                }
+            }
+            return rows;
         }
 
         internal static string GdbFile(string gdb)
