@@ -405,8 +405,6 @@ namespace ESRI.ArcGIS.Geodatabase
             bool spatial = withShape && source.ShapeIndex >= 0;
             List<IField> fields = ((FieldsClass)source.Fields).List
                 .Where(f => spatial || !string.Equals(f.Name, "SHAPE", StringComparison.OrdinalIgnoreCase)).ToList();
-            if (!spatial)
-                fields = fields.Select(f => f.Editable || f.Type == esriFieldType.esriFieldTypeOID ? f : new FieldClass { Name = f.Name, AliasName = f.AliasName, Type = f.Type }).ToList();
             Table target = CreateTable(name, fields, spatial ? source.SpatialReferenceName : null, source.AliasName);
             List<Row> rows = source.Read(filter?.WhereClause, null);
             foreach (Row row in rows) row.Move(target);
@@ -644,7 +642,6 @@ namespace ESRI.ArcGIS.Geodatabase
                 else if (field.Type == esriFieldType.esriFieldTypeGeometry) value = shape == null ? null : new WKTWriter().Write(shape);
                 else if (ShapeIndex >= 0 && IsShapeMeasure(field.Name))
                     value = shape == null ? (object)null : field.Name.EndsWith("Area", StringComparison.OrdinalIgnoreCase) ? shape.Area : shape.Length;
-                else if (value is IGeometry) value = null;
                 columns.Add(new KeyValuePair<string, object>(field.Name, value));
             }
             return columns;
