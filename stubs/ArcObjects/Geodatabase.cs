@@ -448,6 +448,12 @@ namespace ESRI.ArcGIS.Geodatabase
             return string.Equals(name, "SHAPE_Length", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "SHAPE_Area", StringComparison.OrdinalIgnoreCase);
         }
 
+        /// <summary>SHAPE_Length or SHAPE_Area of a shape.</summary>
+        private static object Measure(string name, NetTopologySuite.Geometries.Geometry shape)
+        {
+            return name.EndsWith("Area", StringComparison.OrdinalIgnoreCase) ? shape.Area : shape.Length;
+        }
+
         internal static string DeclaredType(esriFieldType type)
         {
             switch (type)
@@ -561,6 +567,11 @@ namespace ESRI.ArcGIS.Geodatabase
                         else
                             row.Values[i] = ToFieldType(value, m_Fields.List[i].Type);
                     }
+                    NetTopologySuite.Geometries.Geometry shape = (row.Shape as PolygonClass)?.Geometry;
+                    for (int i = 0; shape != null && i < m_Fields.FieldCount; i++)
+                    {
+                        if (IsShapeMeasure(m_Fields.List[i].Name)) row.Values[i] = Measure(m_Fields.List[i].Name, shape);
+                    }
                     row.OID = Convert.ToInt32(row.Values[oidIndex]);
                     rows.Add(row);
                 }
@@ -641,7 +652,7 @@ namespace ESRI.ArcGIS.Geodatabase
                 }
                 else if (field.Type == esriFieldType.esriFieldTypeGeometry) value = shape == null ? null : new WKTWriter().Write(shape);
                 else if (ShapeIndex >= 0 && IsShapeMeasure(field.Name))
-                    value = shape == null ? (object)null : field.Name.EndsWith("Area", StringComparison.OrdinalIgnoreCase) ? shape.Area : shape.Length;
+                    value = shape == null ? null : Measure(field.Name, shape);
                 columns.Add(new KeyValuePair<string, object>(field.Name, value));
             }
             return columns;

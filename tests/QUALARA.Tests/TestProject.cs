@@ -141,8 +141,8 @@ namespace QUALARA.Tests
             using (SQLiteConnection connection = new SQLiteConnection("Data Source=" + GdbFile(gdb)))
             {
                 connection.Open();
-                SQLiteCommand command = new SQLiteCommand("INSERT INTO " + name + " (SHAPE, SHAPE_Length, SHAPE_Area, " + columns + ") VALUES (?, ?, ?" + string.Concat(values.Select(v => ", ?")) + ")", connection);
-                foreach (object value in new object[] { wkt, 2 * (b - a) + 200, (b - a) * 100 }.Concat(values)) command.Parameters.Add(new SQLiteParameter { Value = value });
+                SQLiteCommand command = new SQLiteCommand("INSERT INTO " + name + " (SHAPE, " + columns + ") VALUES (?" + string.Concat(values.Select(v => ", ?")) + ")", connection);
+                foreach (object value in new object[] { wkt }.Concat(values)) command.Parameters.Add(new SQLiteParameter { Value = value });
                 command.ExecuteNonQuery();
             }
         }
