@@ -268,7 +268,7 @@ namespace ESRI.ArcGIS.AnalysisTools
             ISpatialReference spatialReference = new SpatialReference(output.SpatialReferenceName);
 
             STRtree<Row> secondIndex = Index(secondRows);
-            STRtree<Row> firstIndex = Index(firstRows);
+            Dictionary<Row, List<NetTopologySuite.Geometries.Geometry>> secondCovers = secondRows.ToDictionary(b => b, b => new List<NetTopologySuite.Geometries.Geometry>());
             List<Row> pieces = new List<Row>();
             foreach (Row a in firstRows)
             {
@@ -280,19 +280,17 @@ namespace ESRI.ArcGIS.AnalysisTools
                     NetTopologySuite.Geometries.Geometry part = Polygonal(shape.Intersection(Shape(b)));
                     if (part == null) continue;
                     covers.Add(Shape(b));
+                    secondCovers[b].Add(shape);
                     if (withSecondFields) pieces.Add(Piece(output, spatialReference, part, a, firstMap, b, secondMap));
                 }
-                NetTopologySuite.Geometries.Geometry rest = covers.Count == 0 ? shape : Polygonal(shape.Difference(NetTopologySuite.Operation.Union.CascadedPolygonUnion.Union(covers)));
+                NetTopologySuite.Geometries.Geometry rest = Rest(shape, covers);
                 if (rest != null) pieces.Add(Piece(output, spatialReference, rest, a, firstMap, null, secondMap));
             }
             if (keepSecondPieces)
             {
                 foreach (Row b in secondRows)
                 {
-                    NetTopologySuite.Geometries.Geometry shape = Shape(b);
-                    if (shape == null) continue;
-                    List<NetTopologySuite.Geometries.Geometry> covers = firstIndex.Query(shape.EnvelopeInternal).Select(Shape).Where(g => g != null && Polygonal(g.Intersection(shape)) != null).ToList();
-                    NetTopologySuite.Geometries.Geometry rest = covers.Count == 0 ? shape : Polygonal(shape.Difference(NetTopologySuite.Operation.Union.CascadedPolygonUnion.Union(covers)));
+                    NetTopologySuite.Geometries.Geometry rest = Shape(b) == null ? null : Rest(Shape(b), secondCovers[b]);
                     if (rest != null) pieces.Add(Piece(output, spatialReference, rest, null, firstMap, b, secondMap));
                 }
             }
@@ -340,6 +338,12 @@ namespace ESRI.ArcGIS.AnalysisTools
             }
             piece.Shape = new PolygonClass(part, spatialReference);
             return piece;
+        }
+
+        /// <summary>The part of a shape outside the shapes covering it, or null when none is left.</summary>
+        private static NetTopologySuite.Geometries.Geometry Rest(NetTopologySuite.Geometries.Geometry shape, List<NetTopologySuite.Geometries.Geometry> covers)
+        {
+            return covers.Count == 0 ? shape : Polygonal(shape.Difference(NetTopologySuite.Operation.Union.CascadedPolygonUnion.Union(covers)));
         }
 
         private static NetTopologySuite.Geometries.Geometry Shape(Row row)
