@@ -8,6 +8,7 @@ using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Carto;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using ESRI.ArcGIS.DataManagementTools;
 using Kingo.PluginServiceInterface;
 using Kingo.PluginServiceInterface.Model;
@@ -262,6 +263,7 @@ namespace QUALARA
                     pCursor.UpdateRow(pRow);
                 }
                 pCursor.Flush();
+                if (Marshal.IsComObject(pCursor)) Marshal.ReleaseComObject(pCursor);
 
                 //删掉只有行政区代码调整一种为行腾挪的数据，界线二级不存在，会产生跨级行政区和跨级图斑
                 pDLTB.DeleteSearchedRows(new QueryFilterClass() { WhereClause = "XZQTZLX=4 or XZQTZLX=2" });
@@ -308,6 +310,7 @@ namespace QUALARA
                     if (!dic.ContainsKey(bgqtbbsm)) dic.Add(bgqtbbsm, 0);
                 }
 
+                if (Marshal.IsComObject(pCursor)) Marshal.ReleaseComObject(pCursor);
                 pCursor = outLayer.FeatureClass.Update(null, true);
                 index = outLayer.FeatureClass.FindField("BSM");
                 if (index == -1)
@@ -363,6 +366,7 @@ namespace QUALARA
                     pCursor2.UpdateRow(pRow);
                 }
                 pCursor2.Flush();
+                if (Marshal.IsComObject(pCursor2)) Marshal.ReleaseComObject(pCursor2);
 
                 // The layer is published only after every step has succeeded.
                 _nmTbLayer = outLayer;
@@ -370,6 +374,10 @@ namespace QUALARA
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                if (pCursor != null && Marshal.IsComObject(pCursor)) Marshal.ReleaseComObject(pCursor);
             }
         }
         /// <summary>
@@ -410,6 +418,7 @@ namespace QUALARA
 
                 // The search cursor is replaced by an update cursor on the target layer. The
                 // earlier cursor is not used again.
+                if (Marshal.IsComObject(pCursor)) Marshal.ReleaseComObject(pCursor);
                 pCursor = NmTbLayer.FeatureClass.Update(null, true);
                 index = NmTbLayer.FeatureClass.FindField("BSM");
                 // A target without BSM stops the method before anything is appended.
@@ -468,6 +477,7 @@ namespace QUALARA
                 // Flush commits the buffered updates from the recycling update cursor before the
                 // method returns.
                 pCursor2.Flush();
+                if (Marshal.IsComObject(pCursor2)) Marshal.ReleaseComObject(pCursor2);
             }
             catch (Exception ex)
             {
@@ -475,6 +485,10 @@ namespace QUALARA
                 Console.WriteLine("Err:地类图斑数据提取-生成年末库数据异常！" + ex.Message);
                 Console.WriteLine("Err:地类图斑数据提取-生成年末库数据异常！" + ex.StackTrace);
                 throw ex;
+            }
+            finally
+            {
+                if (pCursor != null && Marshal.IsComObject(pCursor)) Marshal.ReleaseComObject(pCursor);
             }
         }
         /// <summary>
@@ -510,6 +524,7 @@ namespace QUALARA
                     if (!dic.ContainsKey(bgqtbbsm)) dic.Add(bgqtbbsm, 0);
                 }
 
+                if (Marshal.IsComObject(pCursor)) Marshal.ReleaseComObject(pCursor);
                 pCursor = outLayer.FeatureClass.Update(null, true);
                 index = outLayer.FeatureClass.FindField("BSM");
                 if (index == -1)
@@ -561,12 +576,17 @@ namespace QUALARA
                     pCursor2.UpdateRow(pRow);
                 }
                 pCursor2.Flush();
+                if (Marshal.IsComObject(pCursor2)) Marshal.ReleaseComObject(pCursor2);
 
                 _nmTbLayer = outLayer;
             }
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                if (pCursor != null && Marshal.IsComObject(pCursor)) Marshal.ReleaseComObject(pCursor);
             }
         }
 
@@ -671,11 +691,11 @@ namespace QUALARA
 
                 string pDate = System.DateTime.Now.ToString("yyyyMMddHHmmssfff");
                 var tempDatabasePath = System.IO.Path.Combine(tempPath, string.IsNullOrWhiteSpace(pSubType)?pDate:pSubType);
-                workspaceFactory.Create(tempDatabasePath, "TempGDB", null, 0);
                 if (!System.IO.Directory.Exists(tempDatabasePath))
                 {
                     System.IO.Directory.CreateDirectory(tempDatabasePath);
                 }
+                workspaceFactory.Create(tempDatabasePath, "TempGDB", null, 0);
 
                 if (File.Exists(dbTemplate))
                 {
@@ -764,7 +784,7 @@ namespace QUALARA
                         Directory.CreateDirectory(strDirName + @"\" + everyName);
                         // Recursion is given the parent of the new folder, because each call
                         // appends the source folder name itself.
-                        DirectoryCopy(item, strDirName);
+                        if (!DirectoryCopy(item, strDirName)) return false;
                     }
                 }
                 return true;

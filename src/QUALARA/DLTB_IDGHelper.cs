@@ -67,6 +67,7 @@ namespace QUALARA
 
             IFeature tempFeture = null;
             IFeatureCursor tempFetureCursor = null;
+            IFeatureCursor cursor = null;
 
             IFeatureClassAPI outFcAPI = null;
             GPParamClass gpParm = new GPParamClass();
@@ -656,7 +657,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                    Parm.PrjInfo.ProjType == EnumProjType.园地
                    ))
                 {
-                    IFeatureCursor cursor = GxgcTBLayer.FeatureClass.Update(null, true);
+                    cursor = GxgcTBLayer.FeatureClass.Update(null, true);
                     IFeature feature = null;
 
                     int XMMC = GxgcTBLayer.FeatureClass.FindField("XMMC");
@@ -724,6 +725,8 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
             }
             finally
             {
+                if (tempFetureCursor != null && System.Runtime.InteropServices.Marshal.IsComObject(tempFetureCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(tempFetureCursor);
+                if (cursor != null && System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
             }
         }
         /// <summary>
@@ -827,7 +830,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
             }
             catch (Exception ex)
             {
-
+                throw;
             }
         }
 
@@ -1068,8 +1071,8 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                     return;
                 }
 
-                // An empty incremental slope layer falls back to the baseline slope layer.
-                if (!(sourceLayer.FeatureClass.FeatureCount(null) > 0))
+                // A missing or empty incremental slope layer falls back to the baseline slope layer.
+                if (sourceLayer == null || !(sourceLayer.FeatureClass.FeatureCount(null) > 0))
                 {
                     sourceLayer = this.JcPdtLayer;
                 }
@@ -1209,7 +1212,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                     {
                         kczb = "";
                     }
-                    else if (!string.IsNullOrWhiteSpace(dlbm) && "2,3,4,5".Contains(pdjb) && string.IsNullOrWhiteSpace(kczb))
+                    else if (!string.IsNullOrWhiteSpace(dlbm) && !string.IsNullOrEmpty(pdjb) && "2,3,4,5".Contains(pdjb) && string.IsNullOrWhiteSpace(kczb))
                     {
                         string key2 = string.Format("{0}-{1}", "TT", pdjb);
                         double tturbanvalue = 0;
@@ -1323,6 +1326,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                     }
                 }
             }
+            if (System.Runtime.InteropServices.Marshal.IsComObject(cursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(cursor);
         }
 
         /// <summary>
@@ -1507,6 +1511,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
         {
             IFeatureCursor pFcursor = null;
             IFeatureCursor pInsertCursor = null;
+            IFeatureClassLoad pLoad = null;
             try
             {
                 if (FeatureClass == null || pFc == null) return false;
@@ -1548,7 +1553,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                     pDicFieldIndex.Add(i, pPosition);
                 }
 
-                IFeatureClassLoad pLoad = pFc as IFeatureClassLoad;
+                pLoad = pFc as IFeatureClassLoad;
                 // Load-only mode speeds up bulk inserts and must be switched off again after the
                 // flush.
                 if (pLoad != null) pLoad.LoadOnlyMode = true;
@@ -1605,7 +1610,13 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
             }
             catch (Exception)
             {
+                if (pLoad != null) pLoad.LoadOnlyMode = false;
                 throw;
+            }
+            finally
+            {
+                if (pFcursor != null && System.Runtime.InteropServices.Marshal.IsComObject(pFcursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pFcursor);
+                if (pInsertCursor != null && System.Runtime.InteropServices.Marshal.IsComObject(pInsertCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pInsertCursor);
             }
 
         }

@@ -62,6 +62,53 @@ namespace QUALARA.Tests
         }
 
         [Fact]
+        public void ChangeParcelWithoutOrWithGFLandClassTakesItFromTheBaseline()
+        {
+            TestProject project = new TestProject("dlbm");
+            string bg = TestProject.GdbFile(project.Bg);
+            TestProject.Sql(bg, "UPDATE DLTBBG SET DLBM = NULL, TBXHDM = 'HDGD' WHERE OBJECTID = 1", "UPDATE DLTBBG SET DLBM = 'GF' WHERE OBJECTID IN (2, 5)");
+            TestProject.Sql(TestProject.GdbFile(project.Jck), "UPDATE DLTB SET DLBM = '' WHERE OBJECTID = 4");
+            Assert.DoesNotContain("Err", TestProject.Exe(project.Argument(true, false)));
+
+            // empty: the baseline 0101 and its farmland location code kept; GF: 0102 over farmland, else 0404
+            List<object[]> rows = TestProject.Rows(bg, "SELECT DLBM, TBXHDM, TBXHMC FROM DLTBBG ORDER BY OBJECTID");
+            Assert.Equal(new object[] { "0101", "HDGD", "河道耕地" }, rows[0]);
+            Assert.Equal(new object[] { "0102", "0404" }, new[] { rows[1][0], rows[4][0] });
+        }
+
+        [Fact]
+        public void SlopeGradesFallBackToTheBaselineSlopeLayerWithoutAnIncrementalOne()
+        {
+            TestProject project = new TestProject("nopdtgx");
+            TestProject.Sql(TestProject.GdbFile(project.Zl), "DROP TABLE PDTGX", "DELETE FROM GDB_META WHERE NAME = 'PDTGX'");
+            Assert.Contains("Log:地类图斑数据提取完成", TestProject.Exe(project.Argument(true, false)));
+            Assert.Equal("2", TestProject.Scalar(TestProject.GdbFile(project.Bg), "SELECT GDPDJB FROM DLTBBG WHERE OBJECTID = 1"));
+        }
+
+        [Fact]
+        public void AttributeMaintenanceFailurePrintsErrAndStopsTheExtraction()
+        {
+            TestProject project = new TestProject("nobgtj");
+            File.Delete(Path.Combine(project.Dir, "BGTJ.sqlite"));
+            string output = TestProject.Exe(project.Argument(true, false));
+            Assert.Contains("Err:地类图斑数据提取失败", output);
+            Assert.DoesNotContain("Log:地类图斑数据提取完成", output);
+        }
+
+        [Fact]
+        public void HelperFailuresReachTheCaller()
+        {
+            TestProject project = new TestProject("helpers");
+            Assert.ThrowsAny<System.Exception>(() => new QUALARA.Helper.AttributeBatchAssignmentHelper().SetBGHTBBSM(null, null, Path.Combine(project.Dir, "missing")));
+
+            // a worker meeting an OID already in the shared area list
+            DLTB_IDGHelper helper = new DLTB_IDGHelper();
+            DLTB_IDGHelper.CalcAreaParm parm = new DLTB_IDGHelper.CalcAreaParm { StrLayer = "FeatureLayer|" + project.Jck + "|DLTB|DLTB", BsmList = new List<string> { TestProject.Bsm(1) } };
+            helper.CalculateArea(parm);
+            Assert.ThrowsAny<System.Exception>(() => helper.CalculateArea(parm));
+        }
+
+        [Fact]
         public void AreaAdjustmentClosesOnTheControlArea()
         {
             DLTB_IDGHelper helper = new DLTB_IDGHelper();

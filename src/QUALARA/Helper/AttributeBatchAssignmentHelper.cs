@@ -80,6 +80,7 @@ namespace QUALARA.Helper
                 string templateSQLitedb = Path.Combine(SysAppPath.GetCurrentAppPath(), @"Template", "result.db");
                 string tardbpath = Path.Combine(tempTargetPath, (result + ".db"));
                 File.Copy(templateSQLitedb, tardbpath, true);
+                dbhelper.DisConnect();
                 //创建SQLite库
                 dbhelper = KGIS.Framework.DBOperator.RDBFactory.CreateDbHelper(string.Format("Data Source={0};Initial Catalog=sqlite;Integrated Security=True;Max Pool Size=10;", tardbpath), DatabaseType.SQLite);
                 // This must run before the select below, because it creates and fills the
@@ -143,8 +144,8 @@ namespace QUALARA.Helper
                     string dltb = feature.get_Value(DLBM).ToTrim();
                     // Only the two-character prefix of DLBM is kept in dltb, and the class checks
                     // below use it. A code of two characters or fewer, including an empty one,
-                    // instead has DLBM replaced by the baseline DLBM_1, while dltb keeps the short
-                    // original.
+                    // instead has DLBM replaced (GF by 0102 on baseline farmland, else 0404; any
+                    // other by the baseline DLBM_1), and dltb takes the new code's prefix.
                     if (!string.IsNullOrEmpty(dltb) && dltb.Length > 2)
                     {
                         dltb = dltb.Substring(0, 2);
@@ -154,7 +155,7 @@ namespace QUALARA.Helper
                         if (dltb == "GF")
                         {
                             //根据地类图斑里的地类赋值
-                            if (dr["DLBM_1"].ToTrim().Substring(0, 2).ToTrim() == "01")
+                            if (dr["DLBM_1"].ToTrim().StartsWith("01"))
                             {
                                 feature.set_Value(DLBM, "0102");
                             }
@@ -163,7 +164,9 @@ namespace QUALARA.Helper
                                 feature.set_Value(DLBM, "0404");
                             }
                         }
-                        if (dr != null) feature.set_Value(DLBM, dr["DLBM_1"].ToTrim());
+                        else if (dr != null) feature.set_Value(DLBM, dr["DLBM_1"].ToTrim());
+                        dltb = feature.get_Value(DLBM).ToTrim();
+                        if (dltb.Length > 2) dltb = dltb.Substring(0, 2);
                     }
                     //属权单位代码
                     if (string.IsNullOrEmpty(feature.get_Value(QSDWDM).ToTrim())) feature.set_Value(QSDWDM, dr["QSDWDM_1"]);
@@ -368,6 +371,7 @@ namespace QUALARA.Helper
             catch (Exception e)
             {
                 Console.WriteLine("Err:属性批量维护失败" + e.Message + e.StackTrace);
+                throw;
             }
             finally
             {
@@ -687,6 +691,7 @@ namespace QUALARA.Helper
                 string templateSQLitedb = Path.Combine(SysAppPath.GetCurrentAppPath(), @"Template", "result.db");
                 string tardbpath = Path.Combine(tempTargetPath, (result + ".db"));
                 File.Copy(templateSQLitedb, tardbpath, true);
+                dbhelper.DisConnect();
                 //创建SQLite库
                 dbhelper = KGIS.Framework.DBOperator.RDBFactory.CreateDbHelper(string.Format("Data Source={0};Initial Catalog=sqlite;Integrated Security=True;Max Pool Size=10;", tardbpath), DatabaseType.SQLite);
                 SetFeatureEllipsoidArea(outFeatureLayer.FeatureClass, dbhelper, tardbpath, resultName);
@@ -718,6 +723,7 @@ namespace QUALARA.Helper
             catch (Exception e)
             {
                 Console.WriteLine("Err:属性批量维护失败" + e.Message + e.StackTrace);
+                throw;
             }
             finally
             {
