@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace IDGForNDBG {
     /// <summary>
@@ -12,6 +13,10 @@ namespace IDGForNDBG {
         private int MsgNum { get; set; }
         public DateTime InitTime { get; set; }
         public DateTime ItemStartTime { get; set; }
+        /// <summary>
+        /// Start time of each open step, innermost on top, so End reports its own step's total.
+        /// </summary>
+        private Stack<DateTime> StartTimes { get; } = new Stack<DateTime>();
 
         /// <summary>
         /// 开始一个执行过程
@@ -23,6 +28,7 @@ namespace IDGForNDBG {
             MsgNum++;
             InitTime = DateTime.Now;
             ItemStartTime = InitTime;
+            StartTimes.Push(InitTime);
             string text = GetIndent() + MsgNum.ToString() + "：↓↓↓↓↓↓开始执行：" + pMsg + " - " + InitTime.ToString() + " ↓↓↓↓↓↓ ";
             Console.WriteLine(text);
             Msg(pMsg, true);
@@ -47,8 +53,8 @@ namespace IDGForNDBG {
         }
 
         /// <summary>
-        /// Resets depth to 1 before End, so after an exception the depth returns to 0 however many
-        /// Starts were left open.
+        /// Resets depth to 1 and keeps only the outermost start time before End, so after an
+        /// exception the depth returns to 0 however many Starts were left open.
         /// </summary>
         public void Throw() {
             GetTime(InitTime);
@@ -56,6 +62,7 @@ namespace IDGForNDBG {
             Console.WriteLine(text);
             Err(text);
             MsgNum = 1;
+            while (StartTimes.Count > 1) StartTimes.Pop();
             End();
         }
 
@@ -63,7 +70,7 @@ namespace IDGForNDBG {
         /// 结束当前执行过程
         /// </summary>
         public void End() {
-            string time = GetTime(InitTime);
+            string time = GetTime(StartTimes.Count > 0 ? StartTimes.Pop() : InitTime);
             string text = GetIndent() + MsgNum.ToString() + "：↑↑↑↑↑↑执行完成，总耗时：" + time + "↑↑↑↑↑↑";
             Console.WriteLine(text);
             MsgNum--;

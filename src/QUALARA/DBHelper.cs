@@ -156,11 +156,11 @@ namespace QUALARA
 
             WorkspaceTypeEnum fWsType = WorkspaceTypeEnum.FileGDB;
 
-            // The suffix test is case sensitive. Anything not ending exactly in ".gdb" or ".mdb",
-            // for example ".GDB", is opened as SQLite.
-            if (fWs.FullName.EndsWith(".gdb"))
+            // The suffix test ignores case, so ".GDB" is a file geodatabase too. Anything not
+            // ending in ".gdb" or ".mdb" is opened as SQLite.
+            if (fWs.FullName.EndsWith(".gdb", StringComparison.OrdinalIgnoreCase))
                 fWsType = WorkspaceTypeEnum.FileGDB;
-            else if (fWs.FullName.EndsWith(".mdb"))
+            else if (fWs.FullName.EndsWith(".mdb", StringComparison.OrdinalIgnoreCase))
                 fWsType = WorkspaceTypeEnum.AccessGdb;
             else
                 fWsType = WorkspaceTypeEnum.Sqlite;
@@ -298,8 +298,8 @@ namespace QUALARA
                 }
 
                 // Inserts run on a separate connection in one transaction. If any statement fails,
-                // InsertSQLiteData logs it and returns, the statements are not committed, and the
-                // summary below reads an empty JCTJB_Temp without this method seeing any error.
+                // InsertSQLiteData logs and rethrows it, none of the statements are committed, and
+                // the summary stops here.
                 InsertSQLiteData(dbpath, sqlList);
 
                 //清空sql集合
@@ -444,9 +444,8 @@ namespace QUALARA
             catch (Exception ex)
             {
                 LogAPI.Debug("批量插入SQLite数据(地址:" + dbPath + ") 执行失败,异常原因: " + ex + " ; ");
-                // Errors are logged and swallowed, so callers cannot tell whether the insert
-                // happened.
-                return;
+                // Errors are logged and rethrown, so callers learn that the insert failed.
+                throw ex;
             }
         }
     }

@@ -241,9 +241,11 @@ namespace QUALARA
                         AreaList.Add(gxgfFeature.OID, ddd.ToDouble());
                     }
                 }
+                if (Marshal.IsComObject(gxgcList)) Marshal.ReleaseComObject(gxgcList);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw ex;
             }
         }
 
@@ -402,6 +404,7 @@ namespace QUALARA
                     // loop from piling up COM objects.
                     if (Marshal.IsComObject(geoUnionFeature)) Marshal.ReleaseComObject(geoUnionFeature);
                 }
+                if (Marshal.IsComObject(UnionFeatureList)) Marshal.ReleaseComObject(UnionFeatureList);
             }
             catch (Exception ex)
             {
@@ -483,7 +486,7 @@ namespace QUALARA
             try
             {
                 // All statements run in one transaction, so a failure leaves none committed; the
-                // error is logged, not rethrown.
+                // error is logged and rethrown.
                 using (SQLiteConnection conn = new SQLiteConnection("Data Source=" + dbPath))
                 {
                     conn.Open();
@@ -506,12 +509,13 @@ namespace QUALARA
             catch (Exception ex)
             {
                 KGIS.Framework.Utils.LogAPI.Debug($"批量插入SQLite数据(地址:{dbPath}) 执行失败,异常原因: {ex} ; ");
+                throw ex;
             }
         }
 
         /// <summary>
-        /// Drains the statements with five concurrent workers, each in its own transaction on the
-        /// same SQLite file.
+        /// Drains the statements with one worker in one transaction on the SQLite file, so a
+        /// failure leaves none of them committed.
         /// </summary>
         private void InsertDB(List<string> listSQL, string dbPath)
         {
@@ -525,7 +529,7 @@ namespace QUALARA
                     blockingCollection.CompleteAdding();
 
                     //开启线程处数据
-                    int poolCount = 5;
+                    int poolCount = 1;
                     Task[] poolTasks = new Task[poolCount];
                     for (int i = 0; i < poolCount; i++)
                     {
@@ -566,8 +570,8 @@ namespace QUALARA
                 {
                     throw new Exception($"执行成果接收时打开数据库连接字符串失败！");
                 }
-                // Each worker commits only the statements it took; a failure rolls back that
-                // worker's share alone while the others may already have committed.
+                // The worker commits the statements it took; a failure rolls them back and is
+                // rethrown.
                 newDbHelper.BeginTransaction();
                 foreach (string item in blockingCollection.GetConsumingEnumerable())
                 {

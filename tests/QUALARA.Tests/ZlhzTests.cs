@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace QUALARA.Tests
@@ -33,6 +35,45 @@ namespace QUALARA.Tests
             List<object[]> change = TestProject.Rows(bgtj, "SELECT BGQDLBM, BGHDLBM, MJ FROM TDLYXZBHPHTJB_TEMP ORDER BY BGQDLBM");
             Assert.Equal(new[] { new object[] { "0101", "0201", 0.5 }, new object[] { "0301", "0201", 1.0 } }, change);
             Assert.Empty(TestProject.Rows(bgtj, "SELECT * FROM HDTDLYXZBHPHTJB_TEMP"));
+        }
+
+        [Fact]
+        public void SummaryFailsWhenAProcessParcelsAreaCannotBeComputed()
+        {
+            TestProject project = new TestProject("zlhz-noshape");
+            Assert.DoesNotContain("Err", TestProject.Exe(project.Argument(true, false)));
+            // the first process parcel has lost its shape: the parcels after it would get no area
+            TestProject.Sql(TestProject.GdbFile(project.Zl), "UPDATE DLTBGXGC SET SHAPE = NULL WHERE OBJECTID = (SELECT MIN(OBJECTID) FROM DLTBGXGC)");
+            string output = TestProject.Exe(project.Argument(false, true));
+            Assert.Contains("Err:增量汇总失败！", output);
+            Assert.DoesNotContain("Msg:正在执行 生成变更一览表", output);
+        }
+
+        [Fact]
+        public void PiecesOfABatchAreStoredAllOrNone()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "qualara-pieces.sqlite");
+            File.Delete(file);
+            TestProject.Sql(file, "CREATE TABLE PCTB (BGHTBBSM TEXT NOT NULL, MJ REAL)");
+            List<string> sql = Enumerable.Range(1, 10).Select(i => "INSERT INTO PCTB VALUES (" + (i == 5 ? "NULL" : "'" + i + "'") + ", 100)").ToList();
+            MethodInfo insertDB = typeof(ZLHZHelper).GetMethod("InsertDB", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.ThrowsAny<Exception>(() => insertDB.Invoke(new ZLHZHelper(), new object[] { sql, file }));
+            Assert.Equal(0L, TestProject.Scalar(file, "SELECT COUNT(*) FROM PCTB"));
+
+            sql = Enumerable.Range(1, 1000).Select(i => "INSERT INTO PCTB VALUES ('" + i + "', 100)").ToList();
+            insertDB.Invoke(new ZLHZHelper(), new object[] { sql, file });
+            Assert.Equal(1000L, TestProject.Scalar(file, "SELECT COUNT(*) FROM PCTB"));
+        }
+
+        [Fact]
+        public void SummaryTableInsertFailureReachesTheCaller()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "qualara-summary.sqlite");
+            File.Delete(file);
+            TestProject.Sql(file, "CREATE TABLE JCTJB_Temp (BGQDLBM TEXT NOT NULL, BGMJ REAL)");
+            List<string> sql = new List<string> { "INSERT INTO JCTJB_Temp VALUES ('0101', 100)", "INSERT INTO JCTJB_Temp VALUES (NULL, 100)" };
+            Assert.ThrowsAny<Exception>(() => BaseTableHelper.InsertSQLiteData(file, sql));
+            Assert.Equal(0L, TestProject.Scalar(file, "SELECT COUNT(*) FROM JCTJB_Temp"));
         }
     }
 }
