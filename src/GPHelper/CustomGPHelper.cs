@@ -31,8 +31,8 @@ namespace GPHelper {
                     throw new Exception("未找到预变更工具！");
                 gp.AddToolbox(filePath);
                 var result = gp.Execute("DLTBBGDissolve", pParam, null);
-                // A failed job does not throw: the messages are gathered into a local string that
-                // is never returned, so the caller sees success.
+                // A failed job throws with the messages gathered here; a null result counts as
+                // success.
                 if (result != null && result.Status != esriJobStatus.esriJobSucceeded) {
                     string strMsg = "";
                     if (gp.MessageCount > 0) {
@@ -40,6 +40,7 @@ namespace GPHelper {
                             strMsg += "$" + gp.GetMessage(i) + "\n\n";
                         }
                     }
+                    throw new Exception(strMsg);
                 }
             } catch (Exception ex) {
                 // Rethrowing with "throw ex" restarts the stack trace at this line.
@@ -80,6 +81,7 @@ namespace GPHelper {
                             strMsg += "$" + gp.GetMessage(i) + "\n\n";
                         }
                     }
+                    throw new Exception(strMsg);
                 }
             } catch (Exception ex) {
                 throw ex;
@@ -117,6 +119,7 @@ namespace GPHelper {
                             strMsg += "$" + gp.GetMessage(i) + "\n\n";
                         }
                     }
+                    throw new Exception(strMsg);
                 }
             } catch (Exception ex) {
                 throw ex;
@@ -203,6 +206,7 @@ namespace GPHelper {
                             strMsg += "$" + gp.GetMessage(i) + "\n\n";
                         }
                     }
+                    throw new Exception(strMsg);
                 }
                 gp.RemoveToolbox(filePath);
                 if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);

@@ -27,13 +27,13 @@ namespace QUALARA {
             ProcessStartInfo start = new ProcessStartInfo("GPHelper.exe", string.Format("{0} {1} {2} {3} {4}", QuoteArgument(args1), QuoteArgument(args2), QuoteArgument(args3), QuoteArgument(args4), QuoteArgument(args5)));
             start.UseShellExecute = false;//不使用操作系统外壳启动进程
             start.CreateNoWindow = true;
-            start.RedirectStandardError = true;//重定向错误输出流
+            start.RedirectStandardError = false;//错误输出不重定向，直接写到控制台，免得无人读取时写满管道
             start.RedirectStandardInput = true;//重定向输入流
             start.RedirectStandardOutput = true;//重定向正常输出流，即调用DOS命令行后返回的信息流
             Process process = Process.Start(start);//启动进程
+            process.StandardInput.Close();//不向助手输入，关闭输入流
             StringBuilder info = new StringBuilder();
-            // Only standard output is drained; standard error is redirected but never read, so a
-            // helper writing much to it could block before exiting.
+            // Only standard output is redirected and drained; standard error goes to the console.
             StreamReader reader = process.StandardOutput;
             while (!reader.EndOfStream) {
                 string line = reader.ReadLine();
@@ -79,11 +79,12 @@ namespace QUALARA {
             ProcessStartInfo start = new ProcessStartInfo("GPHelper.exe", args1);
             start.UseShellExecute = false;//不使用操作系统外壳启动进程
             start.CreateNoWindow = true;
-            start.RedirectStandardError = true;//重定向错误输出流
+            start.RedirectStandardError = false;//错误输出不重定向，直接写到控制台，免得无人读取时写满管道
             start.RedirectStandardInput = true;//重定向输入流
             start.RedirectStandardOutput = true;//重定向正常输出流，即调用DOS命令行后返回的信息流
 
             Process process = Process.Start(start);//启动进程
+            process.StandardInput.Close();//不向助手输入，关闭输入流
             StringBuilder info = new StringBuilder();
             StreamReader reader = process.StandardOutput;
             while (!reader.EndOfStream) {
@@ -127,9 +128,9 @@ namespace QUALARA {
                             var arkWorkspaceAPI = new KGIS.Framework.AE.WorkspaceAPI(workspace, KGIS.Framework.AE.Enum.WorkspaceTypeEnum.SHP);
                             KGIS.Framework.AE.IFeatureClassAPI featureClassAPI = arkWorkspaceAPI.OpenFeatureClass(path.Replace(".shp", ""));
                             result.FeatureClass = featureClassAPI.FeatureClass;
+                            return;
                         }
-                        // Runs on every branch, so the shapefile layer opened above is reopened
-                        // through this workspace and overwritten.
+                        // Runs for a file geodatabase or any other path; a shapefile is opened above.
                         var _workspaceAPI = new KGIS.Framework.AE.WorkspaceAPI(workspace, KGIS.Framework.AE.Enum.WorkspaceTypeEnum.SDEGeodatabase, true);
                         KGIS.Framework.AE.IFeatureClassAPI _featureClassAPI = _workspaceAPI.OpenFeatureClass(path);
                         result.FeatureClass = _featureClassAPI.FeatureClass;
@@ -137,10 +138,10 @@ namespace QUALARA {
                     }
                 }
             } catch (Exception ex) {
-                // Failures are only written to the console; the caller cannot tell them apart from
-                // a null result.
+                // Failures are written to the console and passed on to the caller.
                 Console.WriteLine(backValue);
                 Console.WriteLine(ex.Message);
+                throw;
             }
         }
 
@@ -154,6 +155,7 @@ namespace QUALARA {
             } catch (Exception ex) {
                 Console.WriteLine(outputMsg);
                 Console.WriteLine(ex.Message);
+                throw;
             }
         }
     }

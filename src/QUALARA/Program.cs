@@ -77,10 +77,11 @@ namespace QUALARA
                 if (!string.IsNullOrWhiteSpace(pDGParamet.StrProjInfo) && File.Exists(pDGParamet.StrProjInfo))
                 {
                     pDGParamet.PrjInfo = ProjectInfo.OpenProject(pDGParamet.StrProjInfo);
-                    if (pDGParamet.PrjInfo == null)
-                    {
-                        Console.WriteLine(string.Format("Err:获取工程信息失败！"));
-                    }
+                }
+                if (pDGParamet.PrjInfo == null)
+                {
+                    Console.WriteLine(string.Format("Err:获取工程信息失败！"));
+                    return;
                 }
                 // Leaves an empty collection rather than null for the steps that follow.
                 if (pDGParamet.PrjInfo.ListZLXXInfo == null) pDGParamet.PrjInfo.ListZLXXInfo = new System.Collections.ObjectModel.ObservableCollection<ZLXXInfo>();

@@ -58,6 +58,25 @@ namespace QUALARA.Tests
         }
 
         [Fact]
+        public void FailedToolboxToolThrowsItsMessages()
+        {
+            string toolbox = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Resource", "ZLDatabaseTool.tbx");
+            Directory.CreateDirectory(Path.GetDirectoryName(toolbox));
+            File.WriteAllText(toolbox, "");
+            try
+            {
+                Assert.Contains("DLTBBGDissolve", Assert.Throws<System.Exception>(() => global::GPHelper.CustomGPHelper.DLTBBGDissolve_Tool(new ESRI.ArcGIS.esriSystem.VarArrayClass())).Message);
+                Assert.Contains("SetGDPDJBTool", Assert.Throws<System.Exception>(() => global::GPHelper.CustomGPHelper.SetGDPDJB_Tool(new ESRI.ArcGIS.esriSystem.VarArrayClass())).Message);
+                Assert.Contains("DLTBBGTool", Assert.Throws<System.Exception>(() => global::GPHelper.CustomGPHelper.DLTBBG_Tool(new ESRI.ArcGIS.esriSystem.VarArrayClass())).Message);
+                Assert.Contains("DLTBGXGCTool", Assert.Throws<System.Exception>(() => global::GPHelper.CustomGPHelper.DLTBGXGC_Tool(new ESRI.ArcGIS.esriSystem.VarArrayClass())).Message);
+            }
+            finally
+            {
+                File.Delete(toolbox);
+            }
+        }
+
+        [Fact]
         public void WrongArgumentPrintsError()
         {
             string gdb = Gdb();

@@ -38,6 +38,11 @@ namespace QUALARA.Tests
             Assert.DoesNotContain("执行完成", noProject);
             Assert.DoesNotContain("Msg:", noProject);
             Assert.Single(noProject.Trim().Split('\n'));
+            Assert.Equal("Err:获取工程信息失败！", noProject.Trim());
+
+            string notAProject = Path.Combine(Path.GetTempPath(), "notaproject.xml");
+            File.WriteAllText(notAProject, "<Other />");
+            Assert.Equal("Err:获取工程信息失败！", TestProject.Exe(TestProject.Base64(new Kingo.PluginServiceInterface.Model.IDGParameter { StrProjInfo = notAProject, ExeZLHZ = true })).Trim());
         }
     }
 }
