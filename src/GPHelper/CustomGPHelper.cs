@@ -52,6 +52,7 @@ namespace GPHelper {
                 if (gp.MessageCount > 0) {
                     gp.GetMessages(ref msg).ToString();
                 }
+                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             }
         }
 
@@ -90,6 +91,7 @@ namespace GPHelper {
                 if (gp.MessageCount > 0) {
                     gp.GetMessages(ref msg).ToString();
                 }
+                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             }
         }
 
@@ -128,6 +130,7 @@ namespace GPHelper {
                 if (gp.MessageCount > 0) {
                     gp.GetMessages(ref msg).ToString();
                 }
+                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             }
         }
 
@@ -185,8 +188,8 @@ namespace GPHelper {
         /// </summary>
         /// <param name="pParam"></param>
         public static void DLTBGXGC_Tool(IVariantArray pParam) {
-            // Only this wrapper removes the toolbox and releases the COM object, and only on the
-            // success path; if Execute throws, neither happens.
+            // Only this wrapper removes the toolbox, on the success path; the COM object is
+            // released in finally, as in the other wrappers.
             IGeoProcessor gp = new GeoProcessorClass();
             try {
                 gp.OverwriteOutput = true;
@@ -209,9 +212,11 @@ namespace GPHelper {
                     throw new Exception(strMsg);
                 }
                 gp.RemoveToolbox(filePath);
-                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             } catch (Exception ex) {
                 throw ex;
+            }
+            finally {
+                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             }
         }
         /// <summary>
