@@ -31,8 +31,8 @@ namespace GPHelper {
                     throw new Exception("未找到预变更工具！");
                 gp.AddToolbox(filePath);
                 var result = gp.Execute("DLTBBGDissolve", pParam, null);
-                // A failed job does not throw: the messages are gathered into a local string that
-                // is never returned, so the caller sees success.
+                // A failed job throws with the messages gathered here; a null result counts as
+                // success.
                 if (result != null && result.Status != esriJobStatus.esriJobSucceeded) {
                     string strMsg = "";
                     if (gp.MessageCount > 0) {
@@ -40,6 +40,7 @@ namespace GPHelper {
                             strMsg += "$" + gp.GetMessage(i) + "\n\n";
                         }
                     }
+                    throw new Exception(strMsg);
                 }
             } catch (Exception ex) {
                 // Rethrowing with "throw ex" restarts the stack trace at this line.
@@ -51,6 +52,7 @@ namespace GPHelper {
                 if (gp.MessageCount > 0) {
                     gp.GetMessages(ref msg).ToString();
                 }
+                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             }
         }
 
@@ -80,6 +82,7 @@ namespace GPHelper {
                             strMsg += "$" + gp.GetMessage(i) + "\n\n";
                         }
                     }
+                    throw new Exception(strMsg);
                 }
             } catch (Exception ex) {
                 throw ex;
@@ -88,6 +91,7 @@ namespace GPHelper {
                 if (gp.MessageCount > 0) {
                     gp.GetMessages(ref msg).ToString();
                 }
+                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             }
         }
 
@@ -117,6 +121,7 @@ namespace GPHelper {
                             strMsg += "$" + gp.GetMessage(i) + "\n\n";
                         }
                     }
+                    throw new Exception(strMsg);
                 }
             } catch (Exception ex) {
                 throw ex;
@@ -125,6 +130,7 @@ namespace GPHelper {
                 if (gp.MessageCount > 0) {
                     gp.GetMessages(ref msg).ToString();
                 }
+                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             }
         }
 
@@ -182,8 +188,8 @@ namespace GPHelper {
         /// </summary>
         /// <param name="pParam"></param>
         public static void DLTBGXGC_Tool(IVariantArray pParam) {
-            // Only this wrapper removes the toolbox and releases the COM object, and only on the
-            // success path; if Execute throws, neither happens.
+            // Only this wrapper removes the toolbox, on the success path; the COM object is
+            // released in finally, as in the other wrappers.
             IGeoProcessor gp = new GeoProcessorClass();
             try {
                 gp.OverwriteOutput = true;
@@ -203,11 +209,14 @@ namespace GPHelper {
                             strMsg += "$" + gp.GetMessage(i) + "\n\n";
                         }
                     }
+                    throw new Exception(strMsg);
                 }
                 gp.RemoveToolbox(filePath);
-                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             } catch (Exception ex) {
                 throw ex;
+            }
+            finally {
+                if (System.Runtime.InteropServices.Marshal.IsComObject(gp)) System.Runtime.InteropServices.Marshal.ReleaseComObject(gp);
             }
         }
         /// <summary>
