@@ -606,11 +606,11 @@ namespace QUALARA
             KGIS.Framework.AE.Enum.WorkspaceTypeEnum type = KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGDB;
             // The workspace type is chosen from the path suffix: ".gdb" means a file geodatabase
             // and ".mdb" means an Access geodatabase. Any other path is opened as Dbf.
-            if (fi.FullName.EndsWith(".gdb"))
+            if (fi.FullName.EndsWith(".gdb", StringComparison.OrdinalIgnoreCase))
             {
                 type = KGIS.Framework.AE.Enum.WorkspaceTypeEnum.FileGDB;
             }
-            else if (fi.FullName.EndsWith(".mdb"))
+            else if (fi.FullName.EndsWith(".mdb", StringComparison.OrdinalIgnoreCase))
             {
                 type = KGIS.Framework.AE.Enum.WorkspaceTypeEnum.AccessGdb;
             }

@@ -59,6 +59,10 @@ namespace QUALARA.Tests
             MethodInfo insertDB = typeof(ZLHZHelper).GetMethod("InsertDB", BindingFlags.NonPublic | BindingFlags.Instance);
             Assert.ThrowsAny<Exception>(() => insertDB.Invoke(new ZLHZHelper(), new object[] { sql, file }));
             Assert.Equal(0L, TestProject.Scalar(file, "SELECT COUNT(*) FROM PCTB"));
+            // the attribute maintenance's batches go in the same way
+            MethodInfo attributeInsertDB = typeof(Helper.AttributeBatchAssignmentHelper).GetMethod("InsertDB", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.ThrowsAny<Exception>(() => attributeInsertDB.Invoke(new Helper.AttributeBatchAssignmentHelper(), new object[] { sql, file }));
+            Assert.Equal(0L, TestProject.Scalar(file, "SELECT COUNT(*) FROM PCTB"));
 
             sql = Enumerable.Range(1, 1000).Select(i => "INSERT INTO PCTB VALUES ('" + i + "', 100)").ToList();
             insertDB.Invoke(new ZLHZHelper(), new object[] { sql, file });

@@ -559,8 +559,8 @@ namespace QUALARA.Helper
             }
         }
         /// <summary>
-        /// Runs one batch of insert statements over five parallel workers that share a single
-        /// queue. It returns only after all workers finish.
+        /// Runs one batch of insert statements through one worker in one transaction, so a
+        /// failure leaves none of the batch committed. It returns only after the worker finishes.
         /// </summary>
         private void InsertDB(List<string> listSQL, string dbPath)
         {
@@ -573,7 +573,7 @@ namespace QUALARA.Helper
                     // CompleteAdding is required before the workers start. Without it,
                     // GetConsumingEnumerable would block forever once the queue ran empty.
                     blockingCollection.CompleteAdding();
-                    int taskCount = 5;
+                    int taskCount = 1;
                     Task[] tasks = new Task[taskCount];
                     for (int i = 0; i < taskCount; i++)
                     {
@@ -582,8 +582,8 @@ namespace QUALARA.Helper
                             ExcuteThead(blockingCollection, dbPath);
                         }));
                     }
-                    // A worker failure surfaces here as an AggregateException. Batches other
-                    // workers already committed stay in the database.
+                    // A worker failure surfaces here as an AggregateException; its batch is rolled
+                    // back.
                     Task.WaitAll(tasks);
                     for (int i = 0; i < taskCount; i++)
                     {
@@ -597,9 +597,8 @@ namespace QUALARA.Helper
             }
         }
         /// <summary>
-        /// Each worker opens its own connection and wraps the statements it takes in one
-        /// transaction. On failure it rolls back only its own share, then logs the failing
-        /// statement.
+        /// The worker opens its own connection and wraps the statements it takes in one
+        /// transaction. On failure it rolls them back, then logs the failing statement.
         /// </summary>
         private void ExcuteThead(BlockingCollection<string> blockingCollection, string dbPath)
         {
