@@ -1713,6 +1713,11 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
             {
                 throw;
             }
+            finally
+            {
+                if (pFcursor != null && System.Runtime.InteropServices.Marshal.IsComObject(pFcursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pFcursor);
+                if (pInsertCursor != null && System.Runtime.InteropServices.Marshal.IsComObject(pInsertCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pInsertCursor);
+            }
         }
 
         /// <summary>
@@ -1722,6 +1727,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
         {
             IFeatureCursor pFcursor = null;
             IFeatureCursor pInsertCursor = null;
+            IFeatureClassLoad pLoad = null;
             try
             {
                 if (FeatureClass == null || pFc == null) return false;
@@ -1748,7 +1754,7 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
                     pDicFieldIndex.Add(i, pPosition);
                 }
 
-                IFeatureClassLoad pLoad = pFc as IFeatureClassLoad;
+                pLoad = pFc as IFeatureClassLoad;
                 if (pLoad != null) pLoad.LoadOnlyMode = true;
                 pFcursor = FeatureClass.Search(pFilter, true);
                 IFeature pFeature = null;
@@ -1774,7 +1780,13 @@ update dltbgxgc set tbbgmj=tbbgmj-0.01 where objectid in (select  objectid from 
             }
             catch (Exception)
             {
+                if (pLoad != null) pLoad.LoadOnlyMode = false;
                 throw;
+            }
+            finally
+            {
+                if (pFcursor != null && System.Runtime.InteropServices.Marshal.IsComObject(pFcursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pFcursor);
+                if (pInsertCursor != null && System.Runtime.InteropServices.Marshal.IsComObject(pInsertCursor)) System.Runtime.InteropServices.Marshal.ReleaseComObject(pInsertCursor);
             }
         }
 
