@@ -164,8 +164,9 @@ namespace QUALARA
                 // The index supports the repeated grouping and filtering on FID_DLTBGX below.
                 sqlHelper.ExecuteSQL("CREATE INDEX IDX_FID_DLTBGX ON DLTBGXGC (FID_DLTBGX);");
                 // New identifier and parcel number are cleared so that the "BSM_1 is null" tests
-                // later only see values set in this run.
-                sqlHelper.ExecuteSQL("update dltbgxgc set BSM_1= null,TBBH_1=null");
+                // later only see values set in this run; BZ_1, the change parcel's remark until
+                // now, likewise, so it holds only the only-location flag set below.
+                sqlHelper.ExecuteSQL("update dltbgxgc set BSM_1= null,TBBH_1=null,BZ_1=null");
 
                 // Nulls and blank strings are unified on both sides before the comparison below.
                 // Otherwise TRIM/IfNull could still differ, for example NULL against '  '. XZQTZLX

@@ -77,6 +77,15 @@ namespace QUALARA.Tests
         }
 
         [Fact]
+        public void ChangeParcelRemarkDoesNotReachTheOnlyLocationFlag()
+        {
+            TestProject project = new TestProject("remark");
+            TestProject.Sql(TestProject.GdbFile(project.Bg), "UPDATE DLTBBG SET BZ = '新栽果园' WHERE OBJECTID = 3");
+            Assert.DoesNotContain("Err", TestProject.Exe(project.Argument(true, false)));
+            Assert.Equal(System.DBNull.Value, TestProject.Scalar(TestProject.GdbFile(project.Zl), "SELECT ONLYZLBG FROM DLTBGX WHERE BSM = '" + TestProject.Bsm(2) + "'"));
+        }
+
+        [Fact]
         public void SlopeGradesFallBackToTheBaselineSlopeLayerWithoutAnIncrementalOne()
         {
             TestProject project = new TestProject("nopdtgx");
